@@ -71,9 +71,9 @@ internal static class SolviTor
     {
         // The MSIX package is removed even when no legacy installation is found below.
         RemoveCurrentMsixPackage();
-        string root = Path.Combine(
+        string root = Path.GetFullPath(Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
-            InstallerDirectoryName);
+            InstallerDirectoryName));
         string statePath = Path.Combine(root, "installer-state.json");
         string uninstallPath = Path.Combine(root, "Uninstall.exe");
 
