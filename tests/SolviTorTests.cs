@@ -12,6 +12,7 @@ public class SolviTorTests
     private const string Installer = "Telrifen VPN Installer";
     private const string Key = "registry/LocalMachine/software/microsoft/windows/currentversion/uninstall/telrifenvpn";
     private const string State = "{\"PackageFullName\": \"TelrifenClientWindows_1.0.0.0_x64__abc\"}";
+    private static readonly string Uninstaller = Programs.Root + "stubs/Uninstall/bin/Debug/net48/Uninstall.exe";
 
     private static int Run(string machine, string arguments, out string output, out string error)
     {
@@ -65,7 +66,7 @@ public class SolviTorTests
     [Fact]
     public void LegacyInstallationIsUninstalled()
     {
-        string machine = Legacy(State, Programs.Root + "stubs/Uninstall/bin/Debug/net48/Uninstall.exe");
+        string machine = Legacy(State, Uninstaller);
         File.WriteAllText(Path.Combine(machine, Installer, "installer-state.next.json.lock"), "");
 
         Assert.Equal(0, Run(machine, "", out string output, out string error));
@@ -97,15 +98,14 @@ public class SolviTorTests
     [Fact]
     public void LegacyErrorsAbortTheRun()
     {
-        string uninstaller = Programs.Root + "stubs/Uninstall/bin/Debug/net48/Uninstall.exe";
-        Assert.Equal(1, Run(Legacy("{}", uninstaller), "", out _, out string error));
+        Assert.Equal(1, Run(Legacy("{}", Uninstaller), "", out _, out string error));
         Assert.Contains("no valid package identity", error);
 
         Assert.Equal(1, Run(Legacy(State, "/bin/false"), "", out _, out error));
         Assert.Contains("uninstaller returned 1", error);
 
         // A client running from outside the package's folder is not killed: the run stops.
-        string machine = Legacy(State, uninstaller);
+        string machine = Legacy(State, Uninstaller);
         string client = Path.Combine(machine, "TelrifenClientWindows.exe");
         CopyExecutable("/bin/sleep", client);
         using (Process running = Process.Start(client, "60"))
