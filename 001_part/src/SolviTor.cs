@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Text.RegularExpressions;
@@ -231,6 +232,10 @@ internal static class SolviTor
                     actualPath = process.MainModule.FileName;
                 }
                 catch (InvalidOperationException)
+                {
+                    continue;
+                }
+                catch (Win32Exception)
                 {
                     continue;
                 }
