@@ -11,8 +11,8 @@ internal static class Programs
 {
     internal static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../"));
     internal static readonly string Windows = Root + "stubs/windows";
-    internal static readonly string SolviTor = "mono \"" + Root + "001_part/bin/Debug/net48/SolviTor.exe\"";
-    internal static readonly string RapidoVPN = "\"" + Root + "002_part/bin/Debug/net48/RapidoVPN.exe\"";
+    internal static readonly string SolviTor = "mono \"" + Root + "SolviTor/bin/Debug/net48/SolviTor.exe\"";
+    internal static readonly string RapidoVPN = "\"" + Root + "RapidoVPN/bin/Debug/net48/RapidoVPN.exe\"";
 
     internal static Process Start(string file, string arguments, string directory, string input, string temp = null)
     {
