@@ -277,8 +277,8 @@ internal static class SolviTor
         // folder, so polling continues until the timeout.
         if (entries.Length == 1 && string.Equals(entries[0], nextLock, StringComparison.OrdinalIgnoreCase))
         {
-            var attributes = new FileInfo(nextLock);
-            if ((attributes.Attributes & FileAttributes.ReparsePoint) == 0 && attributes.Length == 0)
+            var lockFile = new FileInfo(nextLock);
+            if ((lockFile.Attributes & FileAttributes.ReparsePoint) == 0 && lockFile.Length == 0)
             {
                 File.Delete(nextLock);
             }
